@@ -2,7 +2,6 @@
 // member that this project calls.
 using System;
 using System.Threading;
-using Hangfire;
 using Hangfire.Server;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -47,7 +46,7 @@ namespace Hangfire.Console.Extensions
             Func<TState, Exception?, string> formatter)
         {
             var context = JobConsoleFilter.Current.Value;
-            if (context == null || !IsEnabled(logLevel))
+            if (context == null || logLevel == LogLevel.None)
                 return;
 
             context.WriteLine(formatter(state, exception));
