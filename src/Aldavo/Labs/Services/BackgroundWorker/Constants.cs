@@ -25,19 +25,7 @@ namespace Aldavo.Labs.Services.BackgroundWorker
         /// and the server name carry the same GUID suffix.
         /// </summary>
         private static string? _backedMachineName;
-        public static string MachineName
-        {
-            get
-            {
-                var machineName = _backedMachineName;
-                if (machineName is not null) return machineName;
-
-                machineName = $"{Environment.MachineName}.{Guid.NewGuid().ToString()}";
-                _backedMachineName = machineName;
-
-                return machineName;
-            }
-        }
+        public static string MachineName => _backedMachineName ??= $"{Environment.MachineName}.{Guid.NewGuid()}";
 
         /// <summary>
         /// Only the exact value Development counts; an unset variable means production.
