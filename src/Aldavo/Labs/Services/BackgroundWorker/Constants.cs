@@ -24,8 +24,8 @@ namespace Aldavo.Labs.Services.BackgroundWorker
         /// Built on first read and reused for the process lifetime, so the storage connection name
         /// and the server name carry the same GUID suffix.
         /// </summary>
-        private static string? _backedMachineName;
-        public static string MachineName => _backedMachineName ??= $"{Environment.MachineName}.{Guid.NewGuid()}";
+        private static string? _machineName;
+        public static string MachineName => _machineName ??= $"{Environment.MachineName}.{Guid.NewGuid()}";
 
         /// <summary>
         /// Only the exact value Development counts; an unset variable means production.
